@@ -125,7 +125,7 @@ namespace SOLNOTEC.Device.Vantage
         
         // Return list of button labels; repeated labels get "(n)" appended
 
-        public List<string[]> Items()
+        public override List<string[]> Items()
 		{
 			onConsole?.Invoke ( "VantageKeypad.Items for '" + Name + "'" );
 
