@@ -225,9 +225,9 @@ internal sealed class VantageXmlClient:IDisposable {
                     var received=_accumulator.ToString();
                     var detectorIndex=received.IndexOf(detector,StringComparison.Ordinal);
                     if(detectorIndex>=0) {
-                        // The chunk keeps the boundary text. The rest stays in the accumulator
-                        // until the next call clears it.
-                        chunk=received.Substring(0,detectorIndex+detector.Length);
+                        // The chunk ends with the reply's own closing tag. The rest stays in the
+                        // accumulator until the next call clears it.
+                        chunk=received.Substring(0,detectorIndex+"</IIntegrationRequest>".Length);
                         _accumulator.Remove(0,detectorIndex+detector.Length);
                     }
                 }
