@@ -53,7 +53,7 @@ internal sealed class VantageXmlClient:IDisposable {
     #endregion
     #region Private constants
     private static readonly System.Text.RegularExpressions.Regex _invalidXmlCharacters=new System.Text.RegularExpressions.Regex(
-        @"[^\x09\x0A\x0D\x20-\xD7FF\xE000-\xFFFD\x10000-\x10FFFF]",
+        @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\uD800-\uDFFF]",
         System.Text.RegularExpressions.RegexOptions.Compiled
     );
     #endregion
