@@ -12,7 +12,8 @@ namespace SOLNOTEC.SDK.Device
     /// <summary>
     /// Publishes a light on a tile: its state as properties and one action per purpose. An action
     /// value that does not parse is reported and ignored; nothing is thrown to the host. Every
-    /// action starts with TT = 0, so only a "Level" with seconds fades.
+    /// action starts with TT = 0, so only a "Level" with seconds fades, and ends by publishing the
+    /// state.
     /// </summary>
     public class CPLLCSDKDeviceLight : IDisposable
     {
@@ -126,6 +127,8 @@ namespace SOLNOTEC.SDK.Device
             this.onConsole?.Invoke(what);
             this._light.TT = 0;
             handler(value ?? string.Empty);
+            // The light keeps what was asked for, so a report that matches it raises no update.
+            this.Update();
           }
           catch (Exception e)
           {
