@@ -356,12 +356,12 @@ public sealed class VantageControllerStandIn : IDisposable
 		else if (load?.Kind != null && SetCommands.TryGetValue(c, out string kind) && kind == load.Kind)
 		{
 			for (int i = 0; i < load.Channels && i + 2 < w.Length; i++) load.Ch[i] = (int)Math.Round(Number(w[i + 2]));
-			for (int i = 0; i < load.Channels; i++) SendAll($"{Status2} {vid} {load.Kind} {load.Ch[i]} {i}", true);
+			ColourStatus(vid, load);
 		}
 		else if (load is { Cct: true } && c == "SETCCT")
 		{
 			load.Kelvin = (int)Math.Round(Number(w[2]));
-			SendAll($"{Status2} {vid} {KCct} {load.Kelvin}", true);
+			ColourStatus(vid, load);
 		}
 		else if (isBlind && c == "BLIND")
 		{
@@ -382,6 +382,12 @@ public sealed class VantageControllerStandIn : IDisposable
 		load.Level = Math.Clamp(level, 0, 100);
 		Broadcast($"{verb} {vid} {Plain(load.Level)}");
 		SendAll($"{Status} {vid} {KLevel} {Thousandths(load.Level)}", true);
+	}
+
+	/// <summary>The colour channels or colour temperature, to the sessions that turned status on.</summary>
+	void ColourStatus(int vid, Load load)
+	{
+		foreach (string line in StatusLines(vid, load).Skip(1)) SendAll(line, true);
 	}
 
 	/// <summary>Level in thousandths; colour channels and colour temperature as they are.</summary>
