@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection;
+using System.Xml;
 using SOLNOTEC.Device.Vantage;
 using Xunit;
 using static Vantage.Tests.Live;
@@ -90,6 +92,16 @@ public class RuleTests
 		Assert.Equal(2 / 3.0, load.H, 6);
 		Assert.Equal(0.5, load.S, 6);
 		Assert.False(load.ApplyChannel(hsl, 4, 0));
+	}
+
+	/// <summary>The clean-up before parsing drops what XML forbids, and keeps tabs and characters beyond U+FFFF.</summary>
+	[Fact]
+	public void ParseXMLChunk_DropsCharactersXmlForbidsAndKeepsTheRest()
+	{
+		using var client = new VantageXmlClient("127.0.0.1", 2001, false, 1, false, null, null);
+		var parse = typeof(VantageXmlClient).GetMethod("ParseXMLChunk", BindingFlags.NonPublic | BindingFlags.Instance)!;
+		var root = (XmlElement)parse.Invoke(client, new object[] { "<?xml version=\"1.0\"?><Reply>A\u0001\u000BB\tC\U0001F4A1\uFFFE</Reply>" })!;
+		Assert.Equal("AB\tC\U0001F4A1", root.InnerText);
 	}
 
 	[Fact]
