@@ -36,20 +36,20 @@ namespace SOLNOTEC.SDK.Device
 
       protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
       {
-        return new CPLLCSDKExtensionUIButtonList(this.egu(), this.egv().coverType, 100, item, number);
+        return new CPLLCSDKExtensionUIButtonList(this.getOwner(), this.getSettings().coverType, 100, item, number);
       }
 
-      public SOLNOTECListButtonsDevice bbo()
+      public SOLNOTECListButtonsDevice getDevice()
       {
         return this._device;
       }
 
-      public ICPLLCOwner egu()
+      public ICPLLCOwner getOwner()
       {
         return this._owner;
       }
 
-      public CPLLCSDKSettings egv()
+      public CPLLCSDKSettings getSettings()
       {
         return this._owner.Settings;
       }

@@ -12,8 +12,8 @@ namespace SOLNOTEC.SDK.Device
       /// </summary>
       protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
       {
-        this.onConsole?.Invoke(string.Format(StringCache.kb(751653163), (object) this.bbo().Name, (object) item, (object) number));
-        return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(this.egu(), this.egv().coverType, 100, item, number);
+        this.onConsole?.Invoke(string.Format(StringCache.kb(751653163), this.getDevice().Name, item, number));
+        return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(this.getOwner(), this.getSettings().coverType, 100, item, number);
       }
 
       public string Current
@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.Device
       {
         // The request is logged even when the list is not an interlock list and the mode change is
         // skipped.
-        this.onConsole?.Invoke(StringCache.kb(751653216) + this.bbo().Name + StringCache.kb(751694379) + mode);
+        this.onConsole?.Invoke(StringCache.kb(751653216) + this.getDevice().Name + StringCache.kb(751694379) + mode);
         (this._list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
       }
     }
