@@ -30,27 +30,27 @@ namespace SOLNOTEC.Device.Vantage
 
 		// Control commands: {0} is the VID
 
-		public const string ILOS = "LOAD {0} {1}";							// level 0..100
-		public const string ILOSRamp = "RAMPLOAD {0} {2} {1}";				// {1} seconds, {2} level
-		public const string HCHSL = "SETHSL {0} {1} {2} {3}";				// hue, saturation, lightness
-		public const string CJRGB = "SETRGB {0} {1} {2} {3}";
-		public const string CJRGBW = "SETRGBW {0} {1} {2} {3}";
-		public const string BWRT = "SETCCT {0} {1} {2}";					// kelvin, seconds
-		public const string I0Voff = "BLIND {0} OPEN";
-		public const string I1Von = "BLIND {0} CLOSE";
-		public const string I2Vstop = "BLIND {0} STOP";
-		public const string JvPosition = "BLIND {0} POS {1}";
-		public const string I2ONPress = "BTNPRESS {0}";
-		public const string I3ONRelease = "BTNRELEASE {0}";
+		public const string cSETLEVEL = "LOAD {0} {1}";							// level 0..100
+		public const string cRAMPLEVEL = "RAMPLOAD {0} {2} {1}";				// {1} seconds, {2} level
+		public const string cSETHSL = "SETHSL {0} {1} {2} {3}";				// hue, saturation, lightness
+		public const string cSETRGB = "SETRGB {0} {1} {2} {3}";
+		public const string cSETRGBW = "SETRGBW {0} {1} {2} {3}";
+		public const string cSETCCT = "SETCCT {0} {1} {2}";					// kelvin, seconds
+		public const string cBLINDOPEN = "BLIND {0} OPEN";
+		public const string cBLINDCLOSE = "BLIND {0} CLOSE";
+		public const string cBLINDSTOP = "BLIND {0} STOP";
+		public const string cBLINDPOSITION = "BLIND {0} POS {1}";
+		public const string cBUTTONPRESS = "BTNPRESS {0}";
+		public const string cBUTTONRELEASE = "BTNRELEASE {0}";
 
 		// Type names compared with the controller's data
 
 		public static readonly string cBLIND = StringCache.kb(751695336);
-		public static readonly string CBLIND = StringCache.kb(751695353);
-		public static readonly string PSVERTICALBLIND = StringCache.kb(751695305);
+		public static readonly string cBLINDW = StringCache.kb(751695353);
+		public static readonly string cVERTICALBLIND = StringCache.kb(751695305);
 		public static readonly string cVENETIAN = StringCache.kb(751695320);
-		public static readonly string MPWHITE = StringCache.kb(751690416);
-		public static readonly string MPCOLOR = StringCache.kb(751690382);
+		public static readonly string cRGBWKIND = StringCache.kb(751690416);
+		public static readonly string cHSLKIND = StringCache.kb(751690382);
 
 		private sealed partial class ControllerSession
 		{

@@ -88,16 +88,16 @@ namespace SOLNOTEC.Device.Vantage
 			SetBlindType	( type ?? String.Empty );
 			SetArea			( area ?? String.Empty );
 
-			// Positioning is off for the CBLIND type and for any type containing cVENETIAN in any
+			// Positioning is off for the cBLINDW type and for any type containing cVENETIAN in any
 			// case. For those, setPosition sends nothing and only open, close and stop work.
-			hasPosition = BlindType != SOLNOTECVantage.CBLIND && BlindType.IndexOf ( SOLNOTECVantage.cVENETIAN, StringComparison.OrdinalIgnoreCase ) < 0;
+			hasPosition = BlindType != SOLNOTECVantage.cBLINDW && BlindType.IndexOf ( SOLNOTECVantage.cVENETIAN, StringComparison.OrdinalIgnoreCase ) < 0;
 			// The prefix test runs first, so a type starting with cBLIND gets cMBLIND before the
 			// exact comparisons are tried.
 			Model	 	= BlindType.StartsWith ( SOLNOTECVantage.cBLIND, StringComparison.OrdinalIgnoreCase )
 							? SOLNOTECVantage.cMBLIND
-							: BlindType == SOLNOTECVantage.CBLIND
+							: BlindType == SOLNOTECVantage.cBLINDW
 								? SOLNOTECVantage.cMBLINDW
-								: BlindType == SOLNOTECVantage.PSVERTICALBLIND
+								: BlindType == SOLNOTECVantage.cVERTICALBLIND
 									? SOLNOTECVantage.cMVERTICALBLIND
 									: SOLNOTECVantage.cMSHADE;
 
@@ -150,21 +150,21 @@ namespace SOLNOTEC.Device.Vantage
 
 			// Opening uses the "off" command and closing the "on" command, which matches isOn
 			// meaning closed.
-			drv.SendCommand ( String.Format ( SOLNOTECVantage.I0Voff, VID ) );
+			drv.SendCommand ( String.Format ( SOLNOTECVantage.cBLINDOPEN, VID ) );
 		}
 
 		public override void setClose()
 		{
 			onConsole?.Invoke( "VantageBlind.setClose for '" + Name + "'" );
 
-			drv.SendCommand ( String.Format ( SOLNOTECVantage.I1Von,  VID ) );
+			drv.SendCommand ( String.Format ( SOLNOTECVantage.cBLINDCLOSE, VID ) );
 		}
 
 		public override void setStop()
 		{
 			onConsole?.Invoke( "VantageBlind.setStop for '" + Name + "'" );
 
-			drv.SendCommand ( String.Format ( SOLNOTECVantage.I2Vstop, VID ) );
+			drv.SendCommand ( String.Format ( SOLNOTECVantage.cBLINDSTOP, VID ) );
 		}
 
 		public override void setPosition( double value )
@@ -178,7 +178,7 @@ namespace SOLNOTEC.Device.Vantage
 			// '.' separator, so 0.4267 is sent as "42.7".
 			double setto	= Math.Max ( 0, Math.Min ( 1, value ) ) * 100;
 
-			drv.SendCommand ( String.Format ( SOLNOTECVantage.JvPosition, VID, setto.ToString ( "0.#", CultureInfo.InvariantCulture ) ) );
+			drv.SendCommand ( String.Format ( SOLNOTECVantage.cBLINDPOSITION, VID, setto.ToString ( "0.#", CultureInfo.InvariantCulture ) ) );
 		}
 	}
 }

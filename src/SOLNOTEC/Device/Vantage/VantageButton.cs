@@ -202,8 +202,8 @@ namespace SOLNOTEC.Device.Vantage
 			pressMs					= Environment.TickCount;
 			Interlocked.Increment	( ref pressOutstanding );
 
-			drv.SendCommand ( string.Format ( SOLNOTECVantage.I2ONPress, VID ) );
-			drv.SendCommand ( string.Format ( SOLNOTECVantage.I3ONRelease, VID ) );
+			drv.SendCommand ( string.Format ( SOLNOTECVantage.cBUTTONPRESS, VID ) );
+			drv.SendCommand ( string.Format ( SOLNOTECVantage.cBUTTONRELEASE, VID ) );
 		}
 	}
 }

@@ -228,14 +228,14 @@ namespace SOLNOTEC.Device.Vantage
 
 			// Each channel is stored as it arrives. Nothing is computed until the last channel
 			// arrives with all earlier ones present: index 2, or index 3 when the colour name ends
-			// in MPWHITE. Until then the method returns false.
+			// in cRGBWKIND. Until then the method returns false.
 			if ( index < 0 || index > 3 )
 				return false;
 
 			rgbw[index]		= (int) Math.Round ( value );
 
-			bool isHSL	= color.EndsWith( SOLNOTECVantage.MPCOLOR, StringComparison.OrdinalIgnoreCase );
-			int polw	= color.EndsWith( SOLNOTECVantage.MPWHITE, StringComparison.OrdinalIgnoreCase ) ? 3 : 2;
+			bool isHSL	= color.EndsWith( SOLNOTECVantage.cHSLKIND, StringComparison.OrdinalIgnoreCase );
+			int polw	= color.EndsWith( SOLNOTECVantage.cRGBWKIND, StringComparison.OrdinalIgnoreCase ) ? 3 : 2;
 
 			if ( index != polw )
 				return false;
@@ -404,9 +404,9 @@ namespace SOLNOTEC.Device.Vantage
 			string I		= setto.ToString ( "0.#", CultureInfo.InvariantCulture );
 
 			if ( TT >= 100 )
-				drv.SendCommand ( String.Format ( SOLNOTECVantage.ILOSRamp, VID,  ( TT / 1000.0 ).ToString ( "0.#", CultureInfo.InvariantCulture ), I ) );
+				drv.SendCommand ( String.Format ( SOLNOTECVantage.cRAMPLEVEL, VID,  ( TT / 1000.0 ).ToString ( "0.#", CultureInfo.InvariantCulture ), I ) );
 			else
-				drv.SendCommand ( String.Format ( SOLNOTECVantage.ILOS,     VID,                                                                   I ) );
+				drv.SendCommand ( String.Format ( SOLNOTECVantage.cSETLEVEL,  VID,                                                                   I ) );
 		}
 
 		private void Colors()
@@ -432,7 +432,7 @@ namespace SOLNOTEC.Device.Vantage
 				int saturate	= S > 0 ? 100 : 0;
 				int light		= (int) Math.Round ( ( 1 - S / 2 ) * 100 );
 
-				drv.SendCommand ( string.Format ( SOLNOTECVantage.HCHSL, VID, hue, saturate, light ) );
+				drv.SendCommand ( string.Format ( SOLNOTECVantage.cSETHSL, VID, hue, saturate, light ) );
 			}
 			else
 			{
@@ -447,11 +447,11 @@ namespace SOLNOTEC.Device.Vantage
 
 				if ( ColorType == ColorRgbw )
 				{
-					drv.SendCommand ( string.Format ( SOLNOTECVantage.CJRGBW, VID, R, G, B ) );
+					drv.SendCommand ( string.Format ( SOLNOTECVantage.cSETRGBW, VID, R, G, B ) );
 				}
 				else
 				{
-					drv.SendCommand ( string.Format ( SOLNOTECVantage.CJRGB, VID, R, G, B ) );
+					drv.SendCommand ( string.Format ( SOLNOTECVantage.cSETRGB, VID, R, G, B ) );
 				}
 			}
 
@@ -479,7 +479,7 @@ namespace SOLNOTEC.Device.Vantage
 			// Uses the same 100 threshold as Set; "0" means no fade.
 			string tSec		= ( TT >= 100 ? TT / 1000.0 : 0 ) .ToString ( "0.#", CultureInfo.InvariantCulture );
 
-			drv.SendCommand ( string.Format ( SOLNOTECVantage.BWRT, VID, cct, tSec ) );
+			drv.SendCommand ( string.Format ( SOLNOTECVantage.cSETCCT, VID, cct, tSec ) );
 
 			if ( I > 0 )
  				Set ( I * 100 );
