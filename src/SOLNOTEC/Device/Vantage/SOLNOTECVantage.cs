@@ -67,7 +67,7 @@ namespace SOLNOTEC.Device.Vantage
 			StringCache.kb(751695073), StringCache.kb(751695044), StringCache.kb(751696679), StringCache.kb(751696647),
 			StringCache.kb(751696656)
 		};
-		private static readonly HashSet<string> dRoles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+		private static readonly HashSet<string> RelayRoles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{
 			StringCache.kb(751696750), StringCache.kb(751696705), StringCache.kb(751696729)
 		};
@@ -238,17 +238,17 @@ namespace SOLNOTEC.Device.Vantage
 
 			try
 			{
-				string host1 = (host ?? string.Empty).Trim();
+				string trimmedHost = (host ?? string.Empty).Trim();
 				// Port 0 or below falls back to the TLS port 3010.
-				int httpPort = port <= 0 ? cTlsPort : port;
+				int linkPort = port <= 0 ? cTlsPort : port;
 				// The configuration is read before the link details are stored. On failure, the
 				// previous host, user and password stay as they were.
-				if (!LoadConfiguration(host1, httpPort, username ?? string.Empty, password ?? string.Empty))
+				if (!LoadConfiguration(trimmedHost, linkPort, username ?? string.Empty, password ?? string.Empty))
 				{
 					return false;
 				}
 
-				linkHost = host1;
+				linkHost = trimmedHost;
 				linkUser = username ?? string.Empty;
 				linkPassword = password ?? string.Empty;
 				Address = linkHost;
@@ -265,8 +265,8 @@ namespace SOLNOTEC.Device.Vantage
 
 				onEnd?.Invoke();
 
-				tcp.useTls = isTls(httpPort);
-				bool success = tcp.Link(linkHost, httpPort, false);
+				tcp.useTls = isTls(linkPort);
+				bool success = tcp.Link(linkHost, linkPort, false);
 				onConsole?.Invoke(string.Format(StringCache.kb(751696439), success, tcp.useTls));
 
 				// Returns true whatever tcp.Link returned, because the link is created with
@@ -301,15 +301,15 @@ namespace SOLNOTEC.Device.Vantage
 		{
 			onConsole?.Invoke(string.Format(StringCache.kb(751696469), host, port));
 
-			int httpPort = configPort(port);
+			int configurationPort = configPort(port);
 			ControllerSession session = new ControllerSession();
-			session.client = new VantageXmlClient(host, httpPort, isTls(port), 30, isTesting, onConsole, onException);
+			session.client = new VantageXmlClient(host, configurationPort, isTls(port), 30, isTesting, onConsole, onException);
 
 			try
 			{
 				if (!session.client.Connect())
 				{
-					onError?.Invoke(string.Format(StringCache.kb(751696562), host, httpPort));
+					onError?.Invoke(string.Format(StringCache.kb(751696562), host, configurationPort));
 					onInvalidIP?.Invoke();
 					return false; // unreachable host
 				}
@@ -355,16 +355,15 @@ namespace SOLNOTEC.Device.Vantage
 				session.elementsById = new Dictionary<int, XmlElement>();
 
 				// Each query runs only if the one before returned a list. A null at any step
-				// leaves gList null and fails the whole load.
-				Func<string[], List<XmlElement>> reqElements = session.QueryElements;
-				List<XmlElement> sList = reqElements(new string[] { StringCache.kb(751696303) }); // sList, area List
-				List<XmlElement> vList = sList != null ? reqElements(ModuleTypes) : null;
-				List<XmlElement> bList = vList != null ? reqElements(ButtonTypes) : null;
-				List<XmlElement> oList = bList != null ? reqElements(LoadTypes) : null;
-				List<XmlElement> mpList = oList != null ? reqElements(ColorLoadTypes) : null;
-				List<XmlElement> keyList = mpList != null ? reqElements(new string[] { StringCache.kb(751696304) }) : null; // keyList, keypad List
-				List<XmlElement> gList = keyList != null ? reqElements(BlindTypes) : null;
-				if (gList == null)
+				// leaves blindList null and fails the whole load.
+				List<XmlElement> areaList = session.QueryElements(new string[] { StringCache.kb(751696303) });
+				List<XmlElement> moduleList = areaList != null ? session.QueryElements(ModuleTypes) : null;
+				List<XmlElement> stationList = moduleList != null ? session.QueryElements(ButtonTypes) : null;
+				List<XmlElement> loadList = stationList != null ? session.QueryElements(LoadTypes) : null;
+				List<XmlElement> colorLoadList = loadList != null ? session.QueryElements(ColorLoadTypes) : null;
+				List<XmlElement> buttonList = colorLoadList != null ? session.QueryElements(new string[] { StringCache.kb(751696304) }) : null;
+				List<XmlElement> blindList = buttonList != null ? session.QueryElements(BlindTypes) : null;
+				if (blindList == null)
 				{
 					onError?.Invoke(StringCache.kb(751696627) + host + StringCache.kb(751696263));
 					return false;
@@ -372,78 +371,78 @@ namespace SOLNOTEC.Device.Vantage
 
 				// ToDictionary throws ArgumentException on a duplicate VID, and Link's catch
 				// reports it. A missing VID attribute reads as 0.
-				Dictionary<int, string> rMaps = sList.ToDictionary(
+				Dictionary<int, string> areaNames = areaList.ToDictionary(
 					keySelector: o => GetVid(o),
 					elementSelector: o => ChildText(o, StringCache.kb(751695117)));
 
-				Dictionary<int, bool> objOnOff = vList.ToDictionary(
+				Dictionary<int, bool> moduleActive = moduleList.ToDictionary(
 					keySelector: o => GetVid(o),
 					elementSelector: o => IsActive(o));
 
-				Dictionary<int, XmlElement> bMaps = bList
+				Dictionary<int, XmlElement> stationsById = stationList
 					.ToDictionary(keySelector: n => GetVid(n), elementSelector: o => o);
 
+				HashSet<int> loads = new HashSet<int>();
 				HashSet<int> buttons = new HashSet<int>();
-				HashSet<int> onBtns = new HashSet<int>();
 				HashSet<int> blinds = new HashSet<int>();
 
-				int nbtn = 0;
+				int skippedLoads = 0;
 
 				lock (deviceLock)
 				{
-					foreach (XmlElement load in oList)
+					foreach (XmlElement load in loadList)
 					{
-						string btnRole = ChildText(load, StringCache.kb(751696371));
-						// Loads with this role are only counted in nbtn and are never registered.
-						if (btnRole.Equals(StringCache.kb(751696320), StringComparison.OrdinalIgnoreCase))
+						string loadType = ChildText(load, StringCache.kb(751696371));
+						// Loads with this role are only counted in skippedLoads and are never registered.
+						if (loadType.Equals(StringCache.kb(751696320), StringComparison.OrdinalIgnoreCase))
 						{
-							nbtn++;
+							skippedLoads++;
 							continue;
 						}
 
 						VantageLoad cLoad = GetOrCreateLoad(GetVid(load), load);
-						int comp = VantageXmlClient.ParseIntOrDefault(ChildText(load, StringCache.kb(751695274)), 0);
+						int module = VantageXmlClient.ParseIntOrDefault(ChildText(load, StringCache.kb(751695274)), 0);
 						// A load whose component is not in the module list is treated as active.
-						if (!objOnOff.TryGetValue(comp, out bool status))
+						if (!moduleActive.TryGetValue(module, out bool status))
 						{
 							status = true;
 						}
 						cLoad.ConfigureDimmer(ChildText(load, StringCache.kb(751695117)),
-							AreaName(load, rMaps),
-							btnRole,
+							AreaName(load, areaNames),
+							loadType,
 							status,
-							dRoles.Contains(btnRole)
+							RelayRoles.Contains(loadType)
 						);
-						buttons.Add(cLoad.VID);
+						loads.Add(cLoad.VID);
 					}
 
-					foreach (XmlElement load in mpList)
+					foreach (XmlElement load in colorLoadList)
 					{
 						VantageLoad cLoad = GetOrCreateLoad(GetVid(load), load);
 						cLoad.ConfigureColor(
 							ChildText(load, StringCache.kb(751695117)),
-							AreaName(load, rMaps),
+							AreaName(load, areaNames),
 							load.Name,
 							ChildText(load, StringCache.kb(751696340)),
 							VantageXmlClient.ParseIntOrDefault(ChildText(load, StringCache.kb(751695908)), 0),
 							VantageXmlClient.ParseIntOrDefault(ChildText(load, StringCache.kb(751695914)), 0)
 						);
-						buttons.Add(cLoad.VID);
+						loads.Add(cLoad.VID);
 					}
 
-					foreach (XmlElement btn in keyList)
+					foreach (XmlElement btn in buttonList)
 					{
 						int btnId = GetVid(btn);
-						XmlElement btnEle = btn[StringCache.kb(751695928)];
-						int comp = VantageXmlClient.ParseIntOrDefault(btnEle?.InnerText, 0);
-						int btnIndex = VantageXmlClient.ParseIntOrDefault(btnEle?.GetAttribute(StringCache.kb(751695887)), 0);
+						XmlElement stationRef = btn[StringCache.kb(751695928)];
+						int station = VantageXmlClient.ParseIntOrDefault(stationRef?.InnerText, 0);
+						int position = VantageXmlClient.ParseIntOrDefault(stationRef?.GetAttribute(StringCache.kb(751695887)), 0);
 						// The area comes from the matching module when one is found, and from the
 						// button element otherwise.
-						bMaps.TryGetValue(comp, out XmlElement eleRule);
-						string vkey = (ChildText(btn, StringCache.kb(751695900)) + StringCache.kb(751694394) + ChildText(btn, StringCache.kb(751695968))).Trim();
-						string name = eleRule != null
-							? AreaName(eleRule, rMaps)
-							: AreaName(btn, rMaps);
+						stationsById.TryGetValue(station, out XmlElement stationElement);
+						string text = (ChildText(btn, StringCache.kb(751695900)) + StringCache.kb(751694394) + ChildText(btn, StringCache.kb(751695968))).Trim();
+						string area = stationElement != null
+							? AreaName(stationElement, areaNames)
+							: AreaName(btn, areaNames);
 
 						if (!buttonsById.TryGetValue(btnId, out VantageButton vBtn))
 						{
@@ -453,11 +452,11 @@ namespace SOLNOTEC.Device.Vantage
 						vBtn.onConsole = onConsole;
 						vBtn.onException = onException;
 						vBtn.SetMaster(GetMaster(btn));
-						vBtn.Configure(vkey, btnIndex, comp, eleRule != null ? ChildText(eleRule, StringCache.kb(751695117)) : string.Empty, name);
-						onBtns.Add(btnId);
+						vBtn.Configure(text, position, station, stationElement != null ? ChildText(stationElement, StringCache.kb(751695117)) : string.Empty, area);
+						buttons.Add(btnId);
 					}
 
-					foreach (XmlElement blind in gList)
+					foreach (XmlElement blind in blindList)
 					{
 						int blindId = GetVid(blind);
 						if (!blindsById.TryGetValue(blindId, out VantageBlind vBlind))
@@ -468,7 +467,7 @@ namespace SOLNOTEC.Device.Vantage
 						vBlind.onConsole = onConsole;
 						vBlind.onException = onException;
 						vBlind.SetMaster(GetMaster(blind));
-						vBlind.Configure(ChildText(blind, StringCache.kb(751695117)), AreaName(blind, rMaps), blind.Name);
+						vBlind.Configure(ChildText(blind, StringCache.kb(751695117)), AreaName(blind, areaNames), blind.Name);
 						blinds.Add(blindId);
 					}
 
@@ -477,11 +476,11 @@ namespace SOLNOTEC.Device.Vantage
 					// FindListedLoad ignore them.
 					foreach (VantageLoad vLoad in loadsById.Values)
 					{
-						vLoad.SetListed(buttons.Contains(vLoad.VID));
+						vLoad.SetListed(loads.Contains(vLoad.VID));
 					}
 					foreach (VantageButton vBtn in buttonsById.Values)
 					{
-						vBtn.SetListed(onBtns.Contains(vBtn.VID));
+						vBtn.SetListed(buttons.Contains(vBtn.VID));
 					}
 					foreach (VantageBlind vBlind in blindsById.Values)
 					{
@@ -515,7 +514,7 @@ namespace SOLNOTEC.Device.Vantage
 					}
 				}
 				onConsole?.Invoke(string.Format(StringCache.kb(751695988), sys.SerialNumber,
-					sys.MasterNumber, sys.Peers.Count, rMaps.Count, buttons.Count, onBtns.Count, blinds.Count, nbtn));
+					sys.MasterNumber, sys.Peers.Count, areaNames.Count, loads.Count, buttons.Count, blinds.Count, skippedLoads));
 				return true;
 			}
 			finally
@@ -529,18 +528,18 @@ namespace SOLNOTEC.Device.Vantage
 		/// <summary>
 		/// Reads and writes loadsById without locking, so callers must hold deviceLock.
 		/// </summary>
-		VantageLoad GetOrCreateLoad(int load, XmlElement btn)
+		VantageLoad GetOrCreateLoad(int vid, XmlElement element)
 		{
-			onConsole?.Invoke(string.Format(StringCache.kb(751696126), load));
-			if (!loadsById.TryGetValue(load, out VantageLoad vLoad))
+			onConsole?.Invoke(string.Format(StringCache.kb(751696126), vid));
+			if (!loadsById.TryGetValue(vid, out VantageLoad vLoad))
 			{
-				vLoad = new VantageLoad(this, load);
-				loadsById[load] = vLoad;
+				vLoad = new VantageLoad(this, vid);
+				loadsById[vid] = vLoad;
 			}
 
 			vLoad.onConsole = onConsole;
 			vLoad.onException = onException;
-			vLoad.SetMaster(GetMaster(btn));
+			vLoad.SetMaster(GetMaster(element));
 			return vLoad;
 		}
 
@@ -554,25 +553,25 @@ namespace SOLNOTEC.Device.Vantage
 			return VantageXmlClient.ParseIntOrDefault(o.GetAttribute(StringCache.kb(751696092)), 0);
 		}
 
-		static string ChildText(XmlElement vkey, string name)
+		static string ChildText(XmlElement element, string name)
 		{
-			return (vkey[name]?.InnerText ?? string.Empty).Trim();
+			return (element[name]?.InnerText ?? string.Empty).Trim();
 		}
 
-		static string AreaName(XmlElement vkey, Dictionary<int, string> map)
+		static string AreaName(XmlElement element, Dictionary<int, string> map)
 		{
-			return map.TryGetValue(VantageXmlClient.ParseIntOrDefault(ChildText(vkey, StringCache.kb(751696303)), 0), out string data) ? data ?? string.Empty : string.Empty;
+			return map.TryGetValue(VantageXmlClient.ParseIntOrDefault(ChildText(element, StringCache.kb(751696303)), 0), out string data) ? data ?? string.Empty : string.Empty;
 		}
 
 		/// <summary>
 		/// True when either value is missing or does not parse. Otherwise true only when current is
 		/// above motorMax: 2.0 against 1.5 gives true, and equal values give false.
 		/// </summary>
-		static bool IsActive(XmlElement vkey)
+		static bool IsActive(XmlElement module)
 		{
-			bool hasNum = double.TryParse(ChildText(vkey, StringCache.kb(751697699)), NumberStyles.Float,
+			bool hasNum = double.TryParse(ChildText(module, StringCache.kb(751697699)), NumberStyles.Float,
 				CultureInfo.InvariantCulture, out double motorMax);
-			bool hasCur = double.TryParse(ChildText(vkey, StringCache.kb(751697717)), NumberStyles.Float,
+			bool hasCur = double.TryParse(ChildText(module, StringCache.kb(751697717)), NumberStyles.Float,
 				CultureInfo.InvariantCulture, out double current);
 			return !hasNum || !hasCur || current > motorMax;
 		}
