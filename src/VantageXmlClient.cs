@@ -36,7 +36,7 @@ internal sealed class VantageXmlClient:IDisposable {
     /// still decodes to the right character.
     /// </summary>
     private Decoder _rxDecoder=Encoding.UTF8.GetDecoder();
-    internal VantageXmlClient(string host,int port,bool useTls,int timeout,bool onConsole,Action<string> onTrace,Action<string,Exception> onError) {
+    internal VantageXmlClient(string host,int port,bool useTls,int timeout,bool trace,Action<string> onTrace,Action<string,Exception> onError) {
         _host=host;
         _port=port;
         _timeout=timeout;
@@ -45,8 +45,8 @@ internal sealed class VantageXmlClient:IDisposable {
         _socket.useTls=useTls;
         _socket.connectTimeout=5;
         _socket.traceRx=false;
-        // Socket tracing reaches the trace handler only when onConsole is true.
-        _socket.onConsole=onConsole?onTrace:null;
+        // Socket tracing reaches the trace handler only when trace is true.
+        _socket.onConsole=trace?onTrace:null;
         _socket.onException=OnException;
         _socket.onRx=OnRx;
     }
@@ -94,7 +94,7 @@ internal sealed class VantageXmlClient:IDisposable {
     /// Authenticate to the Vantage control subnet.
     /// </summary>
     /// <returns>true if authentication was successful.</returns>
-    internal bool? SendSetCommand(string username,string password) {
+    internal bool? Login(string username,string password) {
         ConsoleLog?.Invoke($"Authenticate {username}");
         // A timeout of 0 leaves out the leading Var element. Returns null when no reply arrived,
         // and false when Status, trimmed and compared without case, is anything but "success".
@@ -151,7 +151,7 @@ internal sealed class VantageXmlClient:IDisposable {
 
         // Reads pages of 50. The cap of 10000 pages (500000 loads) ends the loop even if the
         // controller never returns an empty page.
-        for(int limit=0;limit< 10000;limit++) {
+        for(int page=0;page< 10000;page++) {
             var reply=Transceive("FindInDatabaseAdvanced",$"<NextFindIndex>{uniqueId}</NextFindIndex><NumResults>{50}</NumResults>", timeout);
             if(reply==null) {
                 return null;
@@ -159,22 +159,22 @@ internal sealed class VantageXmlClient:IDisposable {
             if(!(reply.SelectSingleNode("SearchResults") is XmlElement searchResults)) {
                 break;
             }
-            var expected=0;
-            foreach(var results in searchResults.ChildNodes) {
-                if(!(results is XmlElement keywordResult) || keywordResult.Name!="KeywordResult") {
+            var found=0;
+            foreach(var node in searchResults.ChildNodes) {
+                if(!(node is XmlElement keywordResult) || keywordResult.Name!="KeywordResult") {
                     continue;
                 }
-                foreach(var load in keywordResult.ChildNodes) {
+                foreach(var child in keywordResult.ChildNodes) {
                     // Only the first element child of each KeywordResult is taken.
-                    if(load is XmlElement deviceDef) {
+                    if(child is XmlElement deviceDef) {
                         result.Add(deviceDef);
-                        expected++;
+                        found++;
                         break;
                     }
                 }
             }
             // A page with no results ends paging.
-            if(expected==0) {
+            if(found==0) {
                 break;
             }
         }
@@ -195,7 +195,7 @@ internal sealed class VantageXmlClient:IDisposable {
     /// The timeout argument only decides whether the Var prefix is sent and fills it. The wait
     /// below always uses the constructor's _timeout seconds.
     /// </summary>
-    private XmlElement Transceive(string kind,string stuff,int timeout=0) {
+    private XmlElement Transceive(string kind,string body,int timeout=0) {
         ConsoleLog?.Invoke($"Tx {kind} timeout={timeout} failed={_failed}");
         if(_failed) {
             return null;
@@ -209,7 +209,7 @@ internal sealed class VantageXmlClient:IDisposable {
             // reply closes and the next opens for that call marks the end of the first reply. With
             // timeout 30, the prefix reads <Var ...>30</Var>.
             var xmlMessage=(timeout > 0 ? @"<Var Targetted=""TRUE"" VerifiedSend=""TRUE"" Mode=""READ"" MsgID=""1"">{3}</Var>" : "")+@"<IIntegrationRequest><Call Targetted=""TRUE"" VerifiedSend=""TRUE"" Mode=""READ"">{0}</Call>{1}</IIntegrationRequest><IIntegrationRequest><Call Targetted=""TRUE"" VerifiedSend=""TRUE"" Mode=""READ"">{0}</Call>";
-            var request=string.Format(xmlMessage,kind,stuff,timeout,timeout);
+            var request=string.Format(xmlMessage,kind,body,timeout,timeout);
 
             if(!_socket.TxSend(request+"</IIntegrationRequest>")) {
                 _failed=true;
@@ -217,9 +217,8 @@ internal sealed class VantageXmlClient:IDisposable {
             }
 
             var detector=@"</IIntegrationRequest><IIntegrationRequest><Call Targetted=""TRUE"" VerifiedSend=""TRUE"" Mode=""READ"">"+kind+"</Call>";
-            // Holds the deadline, not a start time.
-            var start=DateTime.UtcNow.AddSeconds(_timeout);
-            while(DateTime.UtcNow < start) {
+            var deadline=DateTime.UtcNow.AddSeconds(_timeout);
+            while(DateTime.UtcNow < deadline) {
                 string chunk=null;
                 lock(_accumulator) {
                     var received=_accumulator.ToString();
@@ -292,9 +291,9 @@ internal sealed class VantageXmlClient:IDisposable {
         return SecurityElement.Escape(unescaped??string.Empty)??string.Empty;
     }
 
-    internal static int ParseIntOrDefault(string integer,int defaultValue) {
+    internal static int ParseIntOrDefault(string text,int defaultValue) {
         // Whitespace is trimmed. Null, empty or non-numeric text yields defaultValue.
-        return int.TryParse((integer??string.Empty).Trim(),out var value) ? value : defaultValue;
+        return int.TryParse((text??string.Empty).Trim(),out var value) ? value : defaultValue;
     }
 
     /// <summary>

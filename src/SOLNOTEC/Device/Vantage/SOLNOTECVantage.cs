@@ -316,7 +316,7 @@ namespace SOLNOTEC.Device.Vantage
 
 				if (username.Length > 0)
 				{
-					bool? loginOk = session.client.SendSetCommand(username, password);
+					bool? loginOk = session.client.Login(username, password);
 					if (loginOk == null)
 					{
 						onError?.Invoke(StringCache.kb(751696627) + host + StringCache.kb(751696594));
