@@ -105,19 +105,19 @@ namespace SOLNOTEC.Device.Vantage
 			Name = SOLNOTECVantage.JoinName ( StationName, Area, String.Format ( SOLNOTECVantage.cKEYPADn, VID ) );
 
 			// A null list is treated as empty. New buttons are ordered by Number, then by VID.
-			List<VantageButton> bList	= ( newButtons ?? Enumerable.Empty<VantageButton>() ).OrderBy ( x => x.Number ).ThenBy ( x => x.VID ).ToList();
+			List<VantageButton> ordered		= ( newButtons ?? Enumerable.Empty<VantageButton>() ).OrderBy ( x => x.Number ).ThenBy ( x => x.VID ).ToList();
 
 			lock ( buttonslock )
 			{
 				// Keep the buttons that are staying here (and whose order might change)
 
-				myButtons	= myButtons.Where ( b => bList.Contains ( b ) ).Concat ( bList.Where ( x => !myButtons.Contains ( x ) ) ).ToList();
+				myButtons	= myButtons.Where ( b => ordered.Contains ( b ) ).Concat ( ordered.Where ( x => !myButtons.Contains ( x ) ) ).ToList();
 
-				bList		= myButtons;
+				ordered		= myButtons;
 			}
 
 			// Buttons are linked to this keypad outside the lock.
-			foreach( VantageButton b in bList )
+			foreach( VantageButton b in ordered )
 			{
 				b.SetKeypad ( this );
 			}

@@ -15,7 +15,7 @@ namespace SOLNOTEC.Device.Vantage
 {
 	public class VantageLoad : SOLNOTECLightDevice
 	{
-        public const string cRGB			= "RGB";				// ColorType values
+        public const string ColorRgb		= "RGB";				// ColorType values
 		public const string ColorRgbw		= "RGBW";
 		public const string ColorHsl		= "HSL";
 		public const string ColorCct		= "CCT";
@@ -155,9 +155,9 @@ namespace SOLNOTEC.Device.Vantage
 
 		// Updated from color load definition lines
 
-		internal void ConfigureColor( string name, string area, string type, string color, int kelvinO, int kelvinf )
+		internal void ConfigureColor( string name, string area, string type, string color, int kelvinLow, int kelvinHigh )
 		{
-			onConsole?.Invoke ( String.Format ( "VantageLoad.DefineLoad for VID {0};name={1};area={2};type={3};color={4};kelvin={5}..{6}", VID, name, area, type, color, kelvinO, kelvinf ) );
+			onConsole?.Invoke ( String.Format ( "VantageLoad.DefineLoad for VID {0};name={1};area={2};type={3};color={4};kelvin={5}..{6}", VID, name, area, type, color, kelvinLow, kelvinHigh ) );
 
 			SetLoadType	( type ?? String.Empty );
 			SetArea		( area ?? String.Empty );
@@ -167,20 +167,20 @@ namespace SOLNOTEC.Device.Vantage
 
 			SetColorLoad ( true );
 			SetColorType ( ( color ?? String.Empty ).Trim().ToUpperInvariant() );
-			isColor		= ColorType == cRGB || ColorType == ColorRgbw || ColorType == ColorHsl;
+			isColor		= ColorType == ColorRgb || ColorType == ColorRgbw || ColorType == ColorHsl;
 			isCCT		= ColorType == ColorCct;
 
 			if ( isCCT )
 			{
 				// A start of 0 or below defaults to 2700. An end not above the start defaults to
 				// 6500. So 3000 and 0 give 3000..6500.
-				int kelvin0 = kelvinO > 0		? kelvinO : 2700;
-				int kelvinF = kelvinf > kelvin0	? kelvinf : 6500;
+				int low  = kelvinLow > 0		? kelvinLow : 2700;
+				int high = kelvinHigh > low		? kelvinHigh : 6500;
 
-				cct = new SOLNOTECRange { min = kelvin0, max = kelvinF };
+				cct = new SOLNOTECRange { min = low, max = high };
 
 				// Starts at the midpoint, e.g. 2700..6500 gives 4600.
-				T	= ( kelvin0 + kelvinF ) / 2;
+				T	= ( low + high ) / 2;
 			}
 
 			Mode 		= isCCT
@@ -235,12 +235,12 @@ namespace SOLNOTEC.Device.Vantage
 			rgbw[index]		= (int) Math.Round ( value );
 
 			bool isHSL	= color.EndsWith( SOLNOTECVantage.cHSLKIND, StringComparison.OrdinalIgnoreCase );
-			int polw	= color.EndsWith( SOLNOTECVantage.cRGBWKIND, StringComparison.OrdinalIgnoreCase ) ? 3 : 2;
+			int lastChannel	= color.EndsWith( SOLNOTECVantage.cRGBWKIND, StringComparison.OrdinalIgnoreCase ) ? 3 : 2;
 
-			if ( index != polw )
+			if ( index != lastChannel )
 				return false;
 
-			for ( int i = 0; i <= polw; i++ )
+			for ( int i = 0; i <= lastChannel; i++ )
 			{
 				if ( rgbw[i] < 0 )
 					return false;
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Device.Vantage
 				R			= (short) Math.Max ( 0, Math.Min ( 255, rgbw[0] ) );
 				G			= (short) Math.Max ( 0, Math.Min ( 255, rgbw[1] ) );
 				B			= (short) Math.Max ( 0, Math.Min ( 255, rgbw[2] ) );
-				W			= polw == 3 ? (short) Math.Max ( 0, Math.Min ( 255, rgbw[3] ) ) : (short) 0;
+				W			= lastChannel == 3 ? (short) Math.Max ( 0, Math.Min ( 255, rgbw[3] ) ) : (short) 0;
 
 				// Build new H/S values
 
@@ -401,12 +401,12 @@ namespace SOLNOTEC.Device.Vantage
 			if ( setto > 0 )
 				lastOnPercent = setto;
 
-			string I		= setto.ToString ( "0.#", CultureInfo.InvariantCulture );
+			string level	= setto.ToString ( "0.#", CultureInfo.InvariantCulture );
 
 			if ( TT >= 100 )
-				drv.SendCommand ( String.Format ( SOLNOTECVantage.cRAMPLEVEL, VID,  ( TT / 1000.0 ).ToString ( "0.#", CultureInfo.InvariantCulture ), I ) );
+				drv.SendCommand ( String.Format ( SOLNOTECVantage.cRAMPLEVEL, VID,  ( TT / 1000.0 ).ToString ( "0.#", CultureInfo.InvariantCulture ), level ) );
 			else
-				drv.SendCommand ( String.Format ( SOLNOTECVantage.cSETLEVEL,  VID,                                                                   I ) );
+				drv.SendCommand ( String.Format ( SOLNOTECVantage.cSETLEVEL,  VID,                                                                   level ) );
 		}
 
 		private void Colors()
@@ -415,7 +415,7 @@ namespace SOLNOTEC.Device.Vantage
 
 			if ( !isColor )
 			{
-				CountLevel();
+				ResendLevel();
 				return;
 			}
 
@@ -466,13 +466,13 @@ namespace SOLNOTEC.Device.Vantage
 
 			if ( !isCCT )
 			{
-				CountLevel();
+				ResendLevel();
 				return;
 			}
 
 			// The requested temperature is clamped into the configured range, e.g. 2000 with
 			// 2700..6500 becomes 2700, and T is stored as the clamped value.
-			int cct			= (int) Math.Max ( this.cct.min, Math.Min ( this.cct.max, (double) T ) );
+			int cct			= (int) Math.Max ( this.cct.min, Math.Min ( this.cct.max, T ) );
 
 			T				= cct;
 
@@ -488,7 +488,7 @@ namespace SOLNOTEC.Device.Vantage
 		/// <summary>
 		/// Loads without the matching colour mode only resend their level, and only when on.
 		/// </summary>
-		private void CountLevel()
+		private void ResendLevel()
 		{
 			onConsole?.Invoke( String.Format ( "VantageLoad.CountLevel for '{0}' I={1}", Name, I ) );
 
