@@ -34,8 +34,8 @@ namespace SOLNOTEC.License
 		private string						module;
 		private bool						isAlways;
 
-		private SOLNOTECFileFlag				turnOnFlagIsOn;
-		private SOLNOTECFileFlag				turnOffFlagIsOn;
+		private SOLNOTECFileFlag				driverFlag;
+		private SOLNOTECFileFlag				defaultFlag;
 		private SOLNOTECPolling				polling;
 
 		private bool						isTelemetryOn;
@@ -84,8 +84,8 @@ namespace SOLNOTEC.License
 			disposed	= true;
 
 			polling?.Dispose();
-			turnOnFlagIsOn?.Dispose();
-			turnOffFlagIsOn?.Dispose();
+			driverFlag?.Dispose();
+			defaultFlag?.Dispose();
 
 			Logger?.Stop();
 		}
@@ -104,12 +104,12 @@ namespace SOLNOTEC.License
 			if ( isAlways )
 				CrestronConsole.PrintLine ( module + " " + driverVersion + " debugging is enabled" );
 
-			turnOnFlagIsOn	= new SOLNOTECFileFlag ( SOLNOTECLicenseFiles.cOnSOLNOTECDebugging, driverName );
+			driverFlag	= new SOLNOTECFileFlag ( SOLNOTECLicenseFiles.cOnSOLNOTECDebugging, driverName );
 			// Either flag being set turns debugging on. This one watches cSOLNOTECDefault in place
 			// of the driver name.
-			turnOffFlagIsOn	= new SOLNOTECFileFlag ( SOLNOTECLicenseFiles.cOnSOLNOTECDebugging, SOLNOTECLicenseFiles.cSOLNOTECDefault );
+			defaultFlag	= new SOLNOTECFileFlag ( SOLNOTECLicenseFiles.cOnSOLNOTECDebugging, SOLNOTECLicenseFiles.cSOLNOTECDefault );
 
-			foreach ( SOLNOTECFileFlag flag in new List<SOLNOTECFileFlag> { turnOnFlagIsOn, turnOffFlagIsOn }  )
+			foreach ( SOLNOTECFileFlag flag in new List<SOLNOTECFileFlag> { driverFlag, defaultFlag }  )
 			{
 				flag.onException	= HandleException;
 				flag.onChanged		= TelemetrySwitchChanged;
@@ -123,7 +123,7 @@ namespace SOLNOTEC.License
 
 			polling				= new SOLNOTECPolling();
 			polling.lowPriority	= false;
-			polling.onException	= TelemetrySwitchChanged;
+			polling.onException	= HandlePollingException;
 			polling.onTimedout	= TelemetryIsChanging;
 			polling.Start ( 30 );
 
@@ -175,7 +175,7 @@ namespace SOLNOTEC.License
 			lock( thelock )
 			{
 				// With isAlways set, this is never false, so debugging never turns off.
-				newIsOn		= isAlways || isTelemetryOn || ( turnOnFlagIsOn?.isSet ?? false ) || ( turnOffFlagIsOn?.isSet ?? false );
+				newIsOn		= isAlways || isTelemetryOn || ( driverFlag?.isSet ?? false ) || ( defaultFlag?.isSet ?? false );
 
 				if ( newIsOn  == this.isOn )
 					return;
@@ -218,7 +218,7 @@ namespace SOLNOTEC.License
 		/// <summary>
 		/// Poll exceptions are only forwarded; the debug state is not recomputed.
 		/// </summary>
-		private void TelemetrySwitchChanged( string where, Exception e )
+		private void HandlePollingException( string where, Exception e )
 		{
 			onException?.Invoke ( where, e );
 		}
